@@ -12,7 +12,7 @@ public static class AppInfo
     /// The build number must grow with every release, because update checks compare it as a number.
     /// </summary>
     public const int Build = 100;                      // số tăng dần để Hub so sánh cập nhật
-    public const string HubBase = "https://hub.example";
+    public static string HubBase => Environment.GetEnvironmentVariable("DALLELIA_REC_HUB") is { Length: > 0 } h ? h : "https://hub.example";
     public const string HubPubKeySpki = "MCowBQYDK2VwAyEA607cY40+XAELIGNJrH7hA5GrQ+w9Gro9JZi/svRhjrU=";
     /// <summary>
     /// The port is also part of the base URL shown in View, so changing it moves the external API

@@ -73,7 +73,7 @@ public sealed class Updater
         // This prevents a manual check from overlapping a running download or apply.
         if (State is "downloading" or "applying") return;
         State = "checking"; Message = null; LastCheck = DateTimeOffset.Now;
-        var url = $"https://hub.example/api/v1/updates/check?app=recorder&platform=win-x64" +
+        var url = $"{AppInfo.HubBase}/api/v1/updates/check?app=recorder&platform=win-x64" +
                   $"&version={AppInfo.Version}&build=100&device={Uri.EscapeDataString(_device)}";
         var j = await _http.GetFromJsonAsync<JsonObject>(url);
         var latest = j?["latest"] as JsonObject;
@@ -111,7 +111,7 @@ public sealed class Updater
         // is downloaded again.
         if (!File.Exists(file) || await ShaFile(file) != sha)
         {
-            var u = new Uri(new Uri("https://hub.example"), l["url"]!.ToString());
+            var u = new Uri(new Uri(AppInfo.HubBase), l["url"]!.ToString());
             using var resp = await _http.GetAsync(u, HttpCompletionOption.ResponseHeadersRead);
             resp.EnsureSuccessStatusCode();
             // The header length is used if present, then the advertised size. With 0, progress
@@ -240,7 +240,7 @@ public sealed class Updater
         // Reporting is best effort, so failures never affect the update itself.
         try
         {
-            await _http.PostAsJsonAsync("https://hub.example/api/v1/updates/report", new
+            await _http.PostAsJsonAsync(AppInfo.HubBase + "/api/v1/updates/report", new
             {
                 app = "recorder", device = _device, @event = ev, version = ver ?? AppInfo.Version, platform = "win-x64",
             });
