@@ -29,4 +29,16 @@ public class RecorderTests
         Assert.False(body!["license"]!["valid"]!.GetValue<bool>());
         Assert.Null((await t.Get("/api/app/record/state"))["session"]);
     }
+
+    [Fact]
+    public async Task Page_carries_the_token_and_its_script_is_served()
+    {
+        await using var t = await TestHost.Start(simulation: false);
+        var html = await t.C.GetStringAsync("/");
+        Assert.Contains($"<meta name=\"dallelia-ui\" content=\"{t.Token}\">", html);
+        var script = System.Text.RegularExpressions.Regex.Match(html, "<script src=\"([^\"]+)\"").Groups[1].Value;
+        using var r = await t.C.GetAsync("/" + script);
+        Assert.Equal(HttpStatusCode.OK, r.StatusCode);
+        Assert.Contains("x-ui", await r.Content.ReadAsStringAsync());
+    }
 }
