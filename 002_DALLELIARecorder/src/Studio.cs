@@ -137,7 +137,7 @@ public sealed class Studio
 
     public JsonObject Marker(string label)
     {
-        var s = Current ?? throw new InvalidOperationException("Không có phiên quay");
+        var s = Busy ? Current! : throw new InvalidOperationException("Không có phiên quay");
         if (s.Markers.Count >= 500) throw new InvalidOperationException("Quá nhiều mốc trong một phiên");
         var m = new JsonObject { ["t"] = Math.Round(s.Elapsed, 1), ["label"] = label.Length > 120 ? label[..120] : label, ["at"] = DateTimeOffset.Now.ToString("HH:mm:ss") };
         s.Markers.Add(m);
