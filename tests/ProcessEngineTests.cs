@@ -29,4 +29,15 @@ public class ProcessEngineTests
         Assert.Equal(1, engine.Restarts);
         engine.Kill();
     }
+
+    [Fact]
+    public async Task A_missing_engine_fails_the_session_instead_of_leaving_the_studio_busy()
+    {
+        var p = new Paths(TestHost.Temp());
+        var st = new Settings { Output = TestHost.Temp(), MinFreeGb = 0 };
+        var studio = new Studio(p, () => st, new AuditLog(p), new DeviceSigner(p), "PRC-TEST", new ProcessEngine(Path.Combine(p.Data, "missing-engine")));
+        await Assert.ThrowsAnyAsync<Exception>(() => studio.StartAsync(new StartRequest("manual", "x", "", "", new JsonObject { ["type"] = "display", ["id"] = "1" }, "ui")));
+        Assert.False(studio.Busy);
+        Assert.Equal("failed", studio.Current!.Status);
+    }
 }

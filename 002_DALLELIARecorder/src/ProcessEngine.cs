@@ -61,7 +61,9 @@ public sealed class ProcessEngine : IEngine
 
     public async Task SendAsync(JsonObject cmd)
     {
-        var p = Ensure();
+        Process p;
+        try { p = Ensure(); }
+        catch (Exception e) { OnEvent?.Invoke(new JsonObject { ["ev"] = "failed", ["error"] = "Không chạy được bộ máy ghi hình: " + e.Message }); throw; }
         await _w.WaitAsync();
         try { await p.StandardInput.WriteLineAsync(cmd.ToJsonString()); await p.StandardInput.FlushAsync(); }
         finally { _w.Release(); }
