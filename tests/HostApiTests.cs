@@ -77,7 +77,8 @@ public class HostApiTests
         var id = await t.Record();
         var req = new HttpRequestMessage(HttpMethod.Get, $"/api/app/recordings/{id}/video?ui={t.Token}");
         req.Headers.Range = new RangeHeaderValue(0, 3);
-        using (var r = await new HttpClient { BaseAddress = t.C.BaseAddress }.SendAsync(req))
+        using var plain = new HttpClient { BaseAddress = t.C.BaseAddress };
+        using (var r = await plain.SendAsync(req))
         {
             Assert.Equal(HttpStatusCode.PartialContent, r.StatusCode);
             Assert.Equal(4, (await r.Content.ReadAsByteArrayAsync()).Length);

@@ -18,7 +18,8 @@ public class LinkTests
     {
         var req = new HttpRequestMessage(m, "/api/ext/v1/" + url) { Content = body is null ? null : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
         if (key != null) req.Headers.Add("x-api-key", key);
-        using var r = await new HttpClient { BaseAddress = t.C.BaseAddress }.SendAsync(req);
+        using var c = new HttpClient { BaseAddress = t.C.BaseAddress };
+        using var r = await c.SendAsync(req);
         var txt = await r.Content.ReadAsStringAsync();
         return (r.StatusCode, txt.Length > 0 ? JsonNode.Parse(txt) : null);
     }
