@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -14,15 +13,8 @@ namespace DALLELIA.Recorder.Tests;
 
 public class LinkTests
 {
-    private static async Task<(HttpStatusCode code, JsonNode? body)> Ext(TestHost t, HttpMethod m, string url, string? key, object? body = null)
-    {
-        var req = new HttpRequestMessage(m, "/api/ext/v1/" + url) { Content = body is null ? null : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
-        if (key != null) req.Headers.Add("x-api-key", key);
-        using var c = new HttpClient { BaseAddress = t.C.BaseAddress };
-        using var r = await c.SendAsync(req);
-        var txt = await r.Content.ReadAsStringAsync();
-        return (r.StatusCode, txt.Length > 0 ? JsonNode.Parse(txt) : null);
-    }
+    private static Task<(HttpStatusCode code, JsonNode? body)> Ext(TestHost t, HttpMethod m, string url, string? key, object? body = null) =>
+        t.Send(m, "/api/ext/v1/" + url, body, key);
 
     [Fact]
     public async Task External_api_opens_marks_and_stops_a_signed_session()

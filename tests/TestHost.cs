@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -47,9 +49,12 @@ public sealed class TestHost : IAsyncDisposable
         return C.PutAsJsonAsync("/api/app/settings", s);
     }
 
-    public async Task<(HttpStatusCode code, JsonNode? body)> Send(HttpMethod m, string url, object? body = null)
+    /// <summary>Sends a JSON body with its Content-Length declared, and the external API key when one is given.</summary>
+    public async Task<(HttpStatusCode code, JsonNode? body)> Send(HttpMethod m, string url, object? body = null, string? key = null)
     {
-        using var r = await C.SendAsync(new HttpRequestMessage(m, url) { Content = body is null ? null : JsonContent.Create(body) });
+        var req = new HttpRequestMessage(m, url) { Content = body is null ? null : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json") };
+        if (key != null) req.Headers.Add("x-api-key", key);
+        using var r = await C.SendAsync(req);
         var txt = await r.Content.ReadAsStringAsync();
         return (r.StatusCode, txt.Length > 0 ? JsonNode.Parse(txt) : null);
     }
