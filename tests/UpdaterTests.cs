@@ -33,6 +33,24 @@ public class UpdaterTests
         Assert.Equal("Có bản 1.1.0 (build 101) – bản chạy thử không tự cài, hãy dùng bộ cài", u.Message);
     }
 
+    [Fact]
+    public async Task A_failed_check_ends_in_error_and_a_later_check_runs_again()
+    {
+        var dir = TestHost.Temp();
+        var port = TestHost.FreePort();
+        var u = new Updater(new Paths(TestHost.Temp()), () => new Settings(), "PRC-TEST-000000");
+        Environment.SetEnvironmentVariable("DALLELIA_REC_HUB", $"http://127.0.0.1:{TestHost.FreePort()}");
+        await Assert.ThrowsAnyAsync<Exception>(() => u.CheckAsync(download: true));
+        Assert.Equal("error", u.State);
+        Assert.False(string.IsNullOrEmpty(u.Message));
+
+        await using var hub = HubStub.Create(dir, $"http://127.0.0.1:{port}");
+        await hub.StartAsync();
+        Environment.SetEnvironmentVariable("DALLELIA_REC_HUB", $"http://127.0.0.1:{port}");
+        await u.CheckAsync(download: true);
+        Assert.Equal("uptodate", u.State);
+    }
+
     private static void Package(string dir, string version, int build)
     {
         using var z = ZipFile.Open(Path.Combine(dir, $"recorder-win-x64-{version}-{build}.zip"), ZipArchiveMode.Create);

@@ -72,6 +72,13 @@ public sealed class Updater
     {
         // This prevents a manual check from overlapping a running download or apply.
         if (State is "downloading" or "applying") return;
+        // A failed check ends in "error" whoever started it, so a later check runs again.
+        try { await Check(download); }
+        catch (Exception ex) { State = "error"; Message = ex.Message; throw; }
+    }
+
+    private async Task Check(bool download)
+    {
         State = "checking"; Message = null; LastCheck = DateTimeOffset.Now;
         var url = $"{AppInfo.HubBase}/api/v1/updates/check?app=recorder&platform=win-x64" +
                   $"&version={AppInfo.Version}&build=100&device={Uri.EscapeDataString(_device)}";
