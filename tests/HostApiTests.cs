@@ -96,6 +96,14 @@ public class HostApiTests
         File.AppendAllText(video, "x");
         var v = (await t.Post($"/api/app/recordings/{id}/verify")).body!;
         Assert.Equal((false, "Video đã bị thay đổi sau khi quay"), (v["ok"]!.GetValue<bool>(), v["reason"]!.ToString()));
+        var man = JsonNode.Parse(File.ReadAllText(Studio.ManifestPath(video)))!.AsObject();
+        var other = new DeviceSigner(new Paths(TestHost.Temp()));
+        man["video"]!["sha256"] = await DeviceSigner.FileSha256(video);
+        man["device"]!["public_key"] = other.PublicKey;
+        man["sig"] = other.Sign(DeviceSigner.Message(man));
+        File.WriteAllText(Studio.ManifestPath(video), man.ToJsonString());
+        v = (await t.Post($"/api/app/recordings/{id}/verify")).body!;
+        Assert.Equal((false, "Chữ ký chứng nhận không hợp lệ"), (v["ok"]!.GetValue<bool>(), v["reason"]!.ToString()));
 
         Assert.Equal(HttpStatusCode.OK, (await t.Send(HttpMethod.Delete, $"/api/app/recordings/{id}")).code);
         Assert.False(File.Exists(video) || File.Exists(Studio.ManifestPath(video)));

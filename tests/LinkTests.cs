@@ -39,8 +39,10 @@ public class LinkTests
         Assert.Equal(HttpStatusCode.Conflict, (await Ext(t, HttpMethod.Post, $"sessions/{id}/markers", key, new { label = "muộn" })).code);
         Assert.Equal(HttpStatusCode.NotFound, (await Ext(t, HttpMethod.Post, "sessions/REC-NONE/stop", key, new { })).code);
 
-        await Ext(t, HttpMethod.Post, "sessions", key, new { title = "Hồ sơ 3" });
-        await Ext(t, HttpMethod.Post, $"sessions/{t.H.Studio.Current!.Id}/stop?wait=1", key, new { });
+        // With no body at all the session, the marker and the stop take their defaults.
+        Assert.Equal(HttpStatusCode.Created, (await Ext(t, HttpMethod.Post, "sessions", key)).code);
+        Assert.Equal("Mốc", (await Ext(t, HttpMethod.Post, $"sessions/{t.H.Studio.Current!.Id}/markers", key)).body!["label"]!.ToString());
+        Assert.Equal("Phần mềm gọi dừng", (await Ext(t, HttpMethod.Post, $"sessions/{t.H.Studio.Current!.Id}/stop?wait=1", key)).body!["manifest"]!["stop_reason"]!.ToString());
         Assert.Single((await Ext(t, HttpMethod.Get, "sessions?limit=0", key)).body!["items"]!.AsArray());
         Assert.Equal(2, (await Ext(t, HttpMethod.Get, "sessions?limit=1000", key)).body!["items"]!.AsArray().Count);
 

@@ -31,13 +31,31 @@ public class ProcessEngineTests
     }
 
     [Fact]
-    public async Task A_missing_engine_fails_the_session_instead_of_leaving_the_studio_busy()
+    public async Task An_engine_that_cannot_start_or_take_a_command_fails_the_session_instead_of_leaving_the_studio_busy()
     {
         var p = new Paths(TestHost.Temp());
         var st = new Settings { Output = TestHost.Temp(), MinFreeGb = 0 };
-        var studio = new Studio(p, () => st, new AuditLog(p), new DeviceSigner(p), "PRC-TEST", new ProcessEngine(Path.Combine(p.Data, "missing-engine")));
-        await Assert.ThrowsAnyAsync<Exception>(() => studio.StartAsync(new StartRequest("manual", "x", "", "", new JsonObject { ["type"] = "display", ["id"] = "1" }, "ui")));
-        Assert.False(studio.Busy);
-        Assert.Equal("failed", studio.Current!.Status);
+        foreach (var engine in new IEngine[] { new ProcessEngine(Path.Combine(p.Data, "missing-engine")), new BrokenEngine("start"), new BrokenEngine("stop") })
+        {
+            var studio = new Studio(p, () => st, new AuditLog(p), new DeviceSigner(p), "PRC-TEST", engine);
+            await Assert.ThrowsAnyAsync<Exception>(async () =>
+            {
+                await studio.StartAsync(new StartRequest("manual", "x", "", "", new JsonObject { ["type"] = "display", ["id"] = "1" }, "ui"));
+                await studio.StopAsync();
+            });
+            Assert.False(studio.Busy);
+            Assert.Equal("failed", studio.Current!.Status);
+        }
+    }
+
+    /// <summary>An engine whose command pipe breaks at one command: that command throws.</summary>
+    private sealed class BrokenEngine(string at) : IEngine
+    {
+        public string Kind => "broken";
+        public bool Alive => false;
+        public event Action<JsonObject>? OnEvent { add { } remove { } }
+        public Task<JsonObject> ListAsync() => throw new IOException("Broken pipe");
+        public Task SendAsync(JsonObject cmd) => cmd["cmd"]?.ToString() == at ? throw new IOException("Broken pipe") : Task.CompletedTask;
+        public void Kill() { }
     }
 }

@@ -111,12 +111,13 @@ public sealed class RecorderLink
     {
         var p = new JsonObject
         {
-            ["seq"] = Interlocked.Increment(ref _seq),
             ["at"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
             ["dir"] = dir, ["title"] = title, ["status"] = status, ["meta"] = meta
         };
         lock (_l)
         {
+            // seq is taken under the lock, so the buffer stays in seq order for a reader polling by since.
+            p["seq"] = ++_seq;
             // The buffer keeps only the newest 200 packets; a reader whose since is older than
             // those silently misses the dropped ones.
             _pk.AddLast(p);

@@ -121,6 +121,9 @@ public sealed class RecorderHost
         return v.Length > max ? v[..max] : v;
     }
 
+    // An empty body counts as no body, so every field takes its default.
+    private static async Task<JsonObject?> Body(HttpContext ctx) => await new StreamReader(ctx.Request.Body).ReadToEndAsync() is { Length: > 0 } t ? JsonNode.Parse(t) as JsonObject : null;
+
     public async Task StartAsync(string webRoot)
     {
         Log.W($"{AppInfo.Name} {AppInfo.Version}+{AppInfo.Build} khởi động · dữ liệu {P.Data} · bộ máy {Studio.Engine.Kind}");
@@ -338,7 +341,7 @@ public sealed class RecorderHost
             // Refusals are logged as link packets so the partner traffic view also shows failed
             // calls.
             if (!CanRecord(out var denied)) { Link.Packet("in", "Mở phiên quay", "402 · chưa có bản quyền"); return denied!; }
-            var b = (await JsonNode.ParseAsync(ctx.Request.Body)) as JsonObject;
+            var b = await Body(ctx);
             try
             {
                 var src = CleanSource(b?["source"]) ?? await DefaultSource();
@@ -364,7 +367,7 @@ public sealed class RecorderHost
             // A marker needs this id to be the current session and the studio to be busy. A
             // stopped but unfinalised current session is refused.
             if (Studio.Current?.Id != id || !Studio.Busy) return Results.Json(new { error = "Phiên không còn đang quay" }, statusCode: 409);
-            var b = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
+            var b = await Body(ctx);
             var m = Studio.Marker(Str(b, "label", 120) is { Length: > 0 } ml ? ml : "Mốc");
             Link.Packet("in", $"Mốc · {m["label"]}", "200", new JsonObject { ["id"] = id, ["t"] = m["t"]?.DeepClone() });
             return Results.Json(m);
@@ -374,7 +377,7 @@ public sealed class RecorderHost
             // Stopping a session that is no longer current is idempotent: a catalogued id returns
             // "done" and an unknown id returns 404.
             if (Studio.Current?.Id != id) return Studio.Entry(id) != null ? Results.Json(new { id, status = "done" }) : Results.NotFound();
-            var b = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject;
+            var b = await Body(ctx);
             string reason = Str(b, "reason", 120) is { Length: > 0 } rs ? rs : "Phần mềm gọi dừng";
             var s = await Studio.StopAsync(reason);
             Link.Packet("in", "Đóng phiên quay · " + s?.Title, "200", new JsonObject { ["id"] = id });
@@ -413,6 +416,7 @@ public sealed class RecorderHost
         // On exit, a running session is stopped and given up to 15 seconds to finish signing. The
         // web server then gets 3 seconds. The engine is killed last so it can finish writing
         // before it goes.
+        _purge?.Dispose();
         try { if (Studio.Busy) { var s = await Studio.StopAsync("Thoát ứng dụng"); if (s != null) await Task.WhenAny(s.Done.Task, Task.Delay(15_000)); } } catch { }
         try { if (_app != null) { using var cts = new CancellationTokenSource(3000); await _app.StopAsync(cts.Token); } } catch { }
         Studio.Engine.Kill();

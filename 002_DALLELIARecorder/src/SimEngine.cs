@@ -52,13 +52,13 @@ public sealed class SimEngine : IEngine
                         .Concat(new[] { "-f", "lavfi", "-i", "sine=frequency=440:sample_rate=48000",
                                "-vf", "scale=1280:-2", "-c:v", "libx264", "-preset", "veryfast", "-pix_fmt", "yuv420p",
                                "-c:a", "aac", "-shortest", "-movflags", "+faststart", _path! })) psi.ArgumentList.Add(a);
-                    _ff = Process.Start(psi);
+                    _ff?.Dispose(); _ff = Process.Start(psi);
                 } catch { _ff = null; }
                 Emit(new JsonObject { ["ev"] = "status", ["status"] = "Recording" });
                 _tick = new(); var ct = _tick.Token; _ = Task.Run(async () => {
                     // The frame count is derived from wall time, not from ffmpeg: after 3 unpaused
                     // seconds at 30 fps, n is 90. Paused seconds add nothing.
-                    while (!ct.IsCancellationRequested) { await Task.Delay(1000); if (!_paused) { _frames += fps; Emit(new JsonObject { ["ev"] = "frame", ["n"] = _frames }); } }
+                    while (!ct.IsCancellationRequested) { try { await Task.Delay(1000, ct); } catch { break; } if (!_paused) { _frames += fps; Emit(new JsonObject { ["ev"] = "frame", ["n"] = _frames }); } }
                 });
                 break;
             case "pause": _paused = true; Emit(new JsonObject { ["ev"] = "status", ["status"] = "Paused" }); break;

@@ -81,7 +81,7 @@ public sealed class Studio
         }
 
         var badgeLines = new JsonArray { "DALLELIA Recorder", string.IsNullOrWhiteSpace(st.DonVi) ? _device : st.DonVi, ses.Id };
-        await Engine.SendAsync(new JsonObject
+        try { await Engine.SendAsync(new JsonObject
         {
             ["cmd"] = "start", ["id"] = ses.Id, ["path"] = ses.Path, ["source"] = ses.Source.DeepClone(),
             ["fps"] = st.Fps, ["quality"] = st.Quality, ["hw"] = st.Hardware, ["h265"] = st.H265,
@@ -89,7 +89,8 @@ public sealed class Studio
             ["corner"] = st.CameraCorner, ["cursor"] = st.Cursor, ["clicks"] = st.Clicks && ses.Kind != "kiosk",
             ["badge"] = st.Badge ? badgeLines : null,
             ["thumb"] = Path.ChangeExtension(ses.Path, ".jpg")
-        });
+        }); }
+        catch (Exception ex) { if (Busy) Fail(ses, "Không gửi được lệnh tới bộ máy ghi hình: " + ex.Message); throw; }
         _audit.Append("start", new JsonObject
         {
             ["id"] = ses.Id, ["kind"] = ses.Kind, ["title"] = ses.Title, ["reference"] = ses.Reference,
@@ -127,7 +128,8 @@ public sealed class Studio
         s.StopReason = reason;
         if (s.PausedAt is { } pa) { s.PausedTotal += DateTime.UtcNow - pa; s.PausedAt = null; }
         s.Ended = DateTimeOffset.Now; s.Status = "finishing";
-        await Engine.SendAsync(new JsonObject { ["cmd"] = "stop" });
+        try { await Engine.SendAsync(new JsonObject { ["cmd"] = "stop" }); }
+        catch (Exception ex) { if (Busy) Fail(s, "Không gửi được lệnh tới bộ máy ghi hình: " + ex.Message); throw; }
         Log.W("Dừng quay " + s.Id + (reason is null ? "" : " · " + reason));
         Pulse("stop", s.View());
         return s;
@@ -299,7 +301,8 @@ public sealed class Studio
         var sha = await DeviceSigner.FileSha256(videoPath);
         var shaOk = sha == man["video"]?["sha256"]?.ToString();
         var pk = man["device"]?["public_key"]?.ToString() ?? "";
-        var sigOk = DeviceSigner.Verify(pk, DeviceSigner.Message(man), man["sig"]?.ToString() ?? "");
+        // The signature must be this device's: the key written in the file only tells whose it claims to be.
+        var sigOk = DeviceSigner.Verify(_sig.PublicKey, DeviceSigner.Message(man), man["sig"]?.ToString() ?? "");
         return new JsonObject
         {
             ["ok"] = shaOk && sigOk,

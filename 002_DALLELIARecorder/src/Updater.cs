@@ -70,8 +70,8 @@ public sealed class Updater
 
     public async Task CheckAsync(bool download)
     {
-        // This prevents a manual check from overlapping a running download or apply.
-        if (State is "downloading" or "applying") return;
+        // This prevents a manual check from overlapping a running check, download or apply.
+        if (State is "checking" or "downloading" or "applying") return;
         // A failed check ends in "error" whoever started it, so a later check runs again.
         try { await Check(download); }
         catch (Exception ex) { State = "error"; Message = ex.Message; throw; }
@@ -184,7 +184,9 @@ public sealed class Updater
         var root = Path.GetDirectoryName(ReadyDir)!;
         // current.txt holds only the folder name, e.g. "app-1.2.0". InstallRoot needs this file to
         // exist.
-        File.WriteAllText(Path.Combine(root, "current.txt"), Path.GetFileName(ReadyDir));
+        // If the pointer can't be written, the update stays ready and the next try writes it again.
+        try { File.WriteAllText(Path.Combine(root, "current.txt"), Path.GetFileName(ReadyDir)); }
+        catch (Exception ex) { State = "ready"; Message = ex.Message; return; }
         _ = Report("applied", Latest?["version"]?.ToString());
         Log.W("Chuyển sang " + ReadyDir);
         OnApply?.Invoke(Path.Combine(ReadyDir, "DALLELIA-Recorder.exe"));
