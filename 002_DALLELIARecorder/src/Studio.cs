@@ -81,7 +81,7 @@ public sealed class Studio
         }
 
         var badgeLines = new JsonArray { "DALLELIA Recorder", string.IsNullOrWhiteSpace(st.DonVi) ? _device : st.DonVi, ses.Id };
-        try { await Engine.SendAsync(new JsonObject
+        await Send(ses, new JsonObject
         {
             ["cmd"] = "start", ["id"] = ses.Id, ["path"] = ses.Path, ["source"] = ses.Source.DeepClone(),
             ["fps"] = st.Fps, ["quality"] = st.Quality, ["hw"] = st.Hardware, ["h265"] = st.H265,
@@ -89,8 +89,7 @@ public sealed class Studio
             ["corner"] = st.CameraCorner, ["cursor"] = st.Cursor, ["clicks"] = st.Clicks && ses.Kind != "kiosk",
             ["badge"] = st.Badge ? badgeLines : null,
             ["thumb"] = Path.ChangeExtension(ses.Path, ".jpg")
-        }); }
-        catch (Exception ex) { if (Busy) Fail(ses, "Không gửi được lệnh tới bộ máy ghi hình: " + ex.Message); throw; }
+        });
         _audit.Append("start", new JsonObject
         {
             ["id"] = ses.Id, ["kind"] = ses.Kind, ["title"] = ses.Title, ["reference"] = ses.Reference,
@@ -128,11 +127,17 @@ public sealed class Studio
         s.StopReason = reason;
         if (s.PausedAt is { } pa) { s.PausedTotal += DateTime.UtcNow - pa; s.PausedAt = null; }
         s.Ended = DateTimeOffset.Now; s.Status = "finishing";
-        try { await Engine.SendAsync(new JsonObject { ["cmd"] = "stop" }); }
-        catch (Exception ex) { if (Busy) Fail(s, "Không gửi được lệnh tới bộ máy ghi hình: " + ex.Message); throw; }
+        await Send(s, new JsonObject { ["cmd"] = "stop" });
         Log.W("Dừng quay " + s.Id + (reason is null ? "" : " · " + reason));
         Pulse("stop", s.View());
         return s;
+    }
+
+    // A command the engine can't take fails the session, so it doesn't stay busy.
+    private async Task Send(Session s, JsonObject cmd)
+    {
+        try { await Engine.SendAsync(cmd); }
+        catch (Exception ex) { if (Busy) Fail(s, "Không gửi được lệnh tới bộ máy ghi hình: " + ex.Message); throw; }
     }
 
     // ============================================================ mốc & sự kiện từ engine
