@@ -35,7 +35,7 @@ public sealed class RecorderHost
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
 
-    public RecorderHost(string? dataDir = null, int port = 8769)
+    public RecorderHost(string? dataDir = null, int port = AppInfo.Port)
     {
         P = new Paths(dataDir);
         Log.Init(P);
@@ -332,7 +332,7 @@ public sealed class RecorderHost
         // since defaults to 0 when missing or unparsable.
         app.MapGet("/api/app/link/packets", (HttpContext ctx) => { long since = long.TryParse((string?)ctx.Request.Query["since"], out var v) ? v : 0; return Results.Json(new { items = Link.Packets(since) }); });
         // REST liên kết ngoài (401 khi tắt liên kết hoặc sai khoá)
-        app.MapGet("/api/ext/v1/status", () => Results.Json(new { app = "DALLELIA Recorder", version = AppInfo.Version, device = DeviceId, key = Signer.KeyId, engine = Studio.Engine.Kind, busy = Studio.Busy, current = Studio.Current?.Id, license = new { valid = License.Valid || Settings.Simulation, kind = License.Cert?.Kind, expires = License.Cert?.Exp }, freeGb = Math.Round(Studio.FreeGb(Settings.Output), 1) }));
+        app.MapGet("/api/ext/v1/status", () => Results.Json(new { app = AppInfo.Name, version = AppInfo.Version, device = DeviceId, key = Signer.KeyId, engine = Studio.Engine.Kind, busy = Studio.Busy, current = Studio.Current?.Id, license = new { valid = License.Valid || Settings.Simulation, kind = License.Cert?.Kind, expires = License.Cert?.Exp }, freeGb = Math.Round(Studio.FreeGb(Settings.Output), 1) }));
         app.MapGet("/api/ext/v1/sources", async () => { try { return Results.Json(await Studio.Engine.ListAsync()); } catch (Exception e) { return Results.Json(new { error = e.Message }, statusCode: 503); } });
         app.MapPost("/api/ext/v1/sessions", async (HttpContext ctx) =>
         {

@@ -80,7 +80,7 @@ public sealed class Studio
             Current = ses;
         }
 
-        var badgeLines = new JsonArray { "DALLELIA Recorder", string.IsNullOrWhiteSpace(st.DonVi) ? _device : st.DonVi, ses.Id };
+        var badgeLines = new JsonArray { AppInfo.Name, string.IsNullOrWhiteSpace(st.DonVi) ? _device : st.DonVi, ses.Id };
         await Send(ses, new JsonObject
         {
             ["cmd"] = "start", ["id"] = ses.Id, ["path"] = ses.Path, ["source"] = ses.Source.DeepClone(),
@@ -213,7 +213,7 @@ public sealed class Studio
             var man = new JsonObject
             {
                 ["format"] = "DALLELIA-REC/1",
-                ["id"] = s.Id, ["app"] = $"DALLELIA Recorder {AppInfo.Version}+100", ["kind"] = s.Kind,
+                ["id"] = s.Id, ["app"] = $"{AppInfo.Name} {AppInfo.Version}+{AppInfo.Build}", ["kind"] = s.Kind,
                 ["title"] = s.Title, ["reference"] = s.Reference, ["station"] = s.Station, ["caller"] = s.Caller,
                 ["don_vi"] = st.DonVi,
                 ["device"] = new JsonObject { ["id"] = _device, ["key_id"] = _sig.KeyId, ["public_key"] = _sig.PublicKey, ["license"] = LicenseCode?.Invoke() },

@@ -80,13 +80,13 @@ public sealed class Updater
     private async Task Check(bool download)
     {
         State = "checking"; Message = null; LastCheck = DateTimeOffset.Now;
-        var url = $"{AppInfo.HubBase}/api/v1/updates/check?app=recorder&platform=win-x64" +
-                  $"&version={AppInfo.Version}&build=100&device={Uri.EscapeDataString(_device)}";
+        var url = $"{AppInfo.HubBase}/api/v1/updates/check?app={AppInfo.AppId}&platform={AppInfo.Platform}" +
+                  $"&version={AppInfo.Version}&build={AppInfo.Build}&device={Uri.EscapeDataString(_device)}";
         var j = await _http.GetFromJsonAsync<JsonObject>(url);
         var latest = j?["latest"] as JsonObject;
         Latest = latest;
         var build = latest?["build"]?.GetValue<int>() ?? 0;
-        if (latest == null || build <= 100)
+        if (latest == null || build <= AppInfo.Build)
         {
             State = "uptodate"; Message = $"Đang dùng bản mới nhất {AppInfo.Version}"; return;
         }
@@ -111,9 +111,9 @@ public sealed class Updater
         // The signature covers the hash before anything is downloaded, so unsigned metadata never
         // starts a download. After that, the file is trusted only if its hash equals this signed
         // value.
-        if (!VerifySig("recorder", "win-x64", ver, build, sha, sig))
+        if (!VerifySig(AppInfo.AppId, AppInfo.Platform, ver, build, sha, sig))
             throw new InvalidOperationException("Chữ ký Hub không hợp lệ – từ chối gói cập nhật");
-        var file = Path.Combine(_p.Updates, $"recorder-{ver}-{build}.zip");
+        var file = Path.Combine(_p.Updates, $"{AppInfo.AppId}-{ver}-{build}.zip");
         // A cached zip from an earlier run is reused only if its hash still matches. Otherwise it
         // is downloaded again.
         if (!File.Exists(file) || await ShaFile(file) != sha)
@@ -158,8 +158,8 @@ public sealed class Updater
         // Gói có thể chứa 1 thư mục gốc — bóc ra.
         var src = Directory.GetDirectories(stage).Length == 1 && Directory.GetFiles(stage).Length == 0
             ? Directory.GetDirectories(stage)[0] : stage;
-        if (!File.Exists(Path.Combine(src, "DALLELIA-Recorder.exe")))
-            throw new InvalidOperationException("Gói cập nhật thiếu DALLELIA-Recorder.exe");
+        if (!File.Exists(Path.Combine(src, AppInfo.ExeName)))
+            throw new InvalidOperationException("Gói cập nhật thiếu " + AppInfo.ExeName);
         // A previous extraction of the same version is replaced. The running version has a
         // different folder name, so it is untouched.
         if (Directory.Exists(dest)) Directory.Delete(dest, true);
@@ -189,7 +189,7 @@ public sealed class Updater
         catch (Exception ex) { State = "ready"; Message = ex.Message; return; }
         _ = Report("applied", Latest?["version"]?.ToString());
         Log.W("Chuyển sang " + ReadyDir);
-        OnApply?.Invoke(Path.Combine(ReadyDir, "DALLELIA-Recorder.exe"));
+        OnApply?.Invoke(Path.Combine(ReadyDir, AppInfo.ExeName));
     }
     public Func<bool>? IsBusy;
 
@@ -219,7 +219,7 @@ public sealed class Updater
     {
         try
         {
-            var der = Convert.FromBase64String("MCowBQYDK2VwAyEA607cY40+XAELIGNJrH7hA5GrQ+w9Gro9JZi/svRhjrU=");
+            var der = Convert.FromBase64String(AppInfo.HubPubKeySpki);
             // The raw Ed25519 key is the last 32 bytes of the DER public-key structure, so it is
             // read from offset der.Length - 32.
             var pub = new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(der, der.Length - 32);
@@ -251,7 +251,7 @@ public sealed class Updater
         {
             await _http.PostAsJsonAsync(AppInfo.HubBase + "/api/v1/updates/report", new
             {
-                app = "recorder", device = _device, @event = ev, version = ver ?? AppInfo.Version, platform = "win-x64",
+                app = AppInfo.AppId, device = _device, @event = ev, version = ver ?? AppInfo.Version, platform = AppInfo.Platform,
             });
         }
         catch { }

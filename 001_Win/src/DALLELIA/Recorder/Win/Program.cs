@@ -23,7 +23,7 @@ namespace DALLELIA.Recorder.Win
             if (!first) {
                 // The second instance has no host of its own, so it uses default settings and the
                 // fixed local address.
-                if (!args.Contains("--background")) OpenWindow(new Settings(), "http://127.0.0.1:8769/");
+                if (!args.Contains("--background")) OpenWindow(new Settings(), $"http://127.0.0.1:{AppInfo.Port}/");
                 return 0;
             }
             ApplicationConfiguration.Initialize();
@@ -33,7 +33,7 @@ namespace DALLELIA.Recorder.Win
             catch (Exception ex) {
                 Log.W("Không khởi động được: " + ex);
                 MessageBox.Show("DALLELIA Recorder không khởi động được:\n" + ex.Message
-                    + "\n\nCổng 8769 có thể đang bị ứng dụng khác dùng.", "DALLELIA Recorder",
+                    + $"\n\nCổng {AppInfo.Port} có thể đang bị ứng dụng khác dùng.", "DALLELIA Recorder",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return 2;
             }
@@ -156,7 +156,7 @@ namespace DALLELIA.Recorder.Win
                 // string.
                 var me = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Name;
                 if (string.Equals(current, me, StringComparison.OrdinalIgnoreCase)) return false;
-                var exe = Path.Combine(root, current, "DALLELIA-Recorder.exe");
+                var exe = Path.Combine(root, current, AppInfo.ExeName);
                 if (!File.Exists(exe)) return false;
                 var start = new ProcessStartInfo(exe) {
                     UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
