@@ -17,8 +17,8 @@ namespace DALLELIA.Recorder;
 public sealed class ExtConfig
 {
     public bool Enabled { get; set; } = true;
-    public string ApiKey { get; set; } = "";            // bài toán 1: khách → PRC
-    public string WebhookUrl { get; set; } = "";        // bài toán 2: PRC → khách
+    public string ApiKey { get; set; } = "";            // khách → PRC
+    public string WebhookUrl { get; set; } = "";        // PRC → khách
     public string WebhookSecret { get; set; } = "";     // ký HMAC-SHA256
     public bool WebhookManual { get; set; }             // true = cả --manual cũng gửi
 }
@@ -135,7 +135,7 @@ public sealed class RecorderLink
         lock (_l) return _pk.Where(p => p["seq"]!.GetValue<long>() > since).Select(p => (JsonObject)p.DeepClone()).ToList();
     }
 
-    // ---------- bài toán 2: webhook→khách ----------
+    // ---------- webhook → khách ----------
     /// Gửi 1 event + certificate tới WebhookUrl. 3 lần (chờ 1,5s/3s/4,5s). Trả (ok, http).
     public async Task<(bool ok, int http)> Notify(Session s, bool test = false)
     {
