@@ -207,7 +207,7 @@ public sealed class RecorderHost
                 audit = new { entries, firstBad = fail },
                 link = new { enabled = Link.Config.Enabled, webhook = Link.Config.WebhookUrl.Length > 0 },
                 update = new { state = Updater.State, message = Updater.Message, progress = Updater.Progress,
-                    @checked = Updater.LastCheck, latest = Updater.Latest?["version"]?.ToString(), sideBySide = DALLELIA.Recorder.Updater.InstallRoot() != null } }, J);
+                    @checked = Updater.LastCheck, latest = Updater.Latest?["version"]?.ToString(), sideBySide = Updater.InstallRoot() != null } }, J);
         });
         app.MapPut("/api/app/settings", async (HttpContext ctx) =>
         {
@@ -286,7 +286,7 @@ public sealed class RecorderHost
         {
             var e = Studio.Entry(id);
             if (e == null) return Results.NotFound();
-            var r = await Studio.Verify(e["path"]!.ToString()); return Results.Json(r);
+            return Results.Json(await Studio.Verify(e["path"]!.ToString()));
         });
         app.MapDelete("/api/app/recordings/{id}", (string id) =>
         {

@@ -279,7 +279,7 @@ public sealed class Studio
                 if (line.Length < 3) continue;
                 var o = (JsonObject)JsonNode.Parse(line)!;
                 var id = o["id"]!.ToString();
-                if ((o["deleted"]?.GetValue<bool>() ?? false)) live.Remove(id); else live[id] = o;
+                if (o["deleted"]?.GetValue<bool>() ?? false) live.Remove(id); else live[id] = o;
             }
             return live.Values.Reverse().Take(limit).Select(o => { var c = (JsonObject)o.DeepClone(); c["exists"] = File.Exists(o["path"]!.ToString()); c.Remove("path"); c["has_thumb"] = o["thumb"] is not null && File.Exists(o["thumb"]!.ToString()); c.Remove("thumb"); return c; }).ToList();
         }
